@@ -24,11 +24,14 @@ namespace IvyOrm
 			Type connectionType = connection.GetType();
 
 			DbProviderFactory factory;
-			// This read is done without the lock, so a concurrent Add can race with it; the lookup
+			// The read takes the lock too, so a concurrent Add can't race with it; the lookup
 			// below repeats under the lock.
-			if (getFactoryCache.TryGetValue(connectionType,out factory))
+			lock(getFactoryCache)
 			{
-				return factory;
+				if (getFactoryCache.TryGetValue(connectionType,out factory))
+				{
+					return factory;
+				}
 			}
 			
 			factory = GetFactory(connectionType);
