@@ -127,9 +127,7 @@ namespace IvyOrm
 					Logging.Log(options, TraceEventType.Information, 0,
 						"ExecuteReader with the following command:\n" + command.CommandText);
 
-					DbDataReader reader = command.ExecuteReader(behavior);
-
-					return reader;
+					return command.ExecuteReader(behavior);
 				}
 			}
 		}
