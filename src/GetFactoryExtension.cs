@@ -58,10 +58,10 @@ namespace IvyOrm
 		/// </summary>
 		private static DbProviderFactory GetFactory(Type connectionType)
 		{
-			Assembly codeBase = connectionType.Assembly;
+			Assembly assembly = connectionType.Assembly;
 
 
-			var factories = (from t in codeBase.GetTypes()
+			var factories = (from t in assembly.GetTypes()
 							 where
 							 	t.Namespace == connectionType.Namespace &&
 							 	typeof (DbProviderFactory).IsAssignableFrom(t) &&
